@@ -52,7 +52,7 @@ class Adapter:
     def answer(self, line):
         s = self.settings
         cmd, _, value = line.partition(",")
-        old = self.args.firmware == "4.77"
+        firmware_477 = self.args.firmware == "4.77"
         if line == "V,":
             return "Ver %s stand-in adapter" % self.args.firmware
         if line == "R,1":
@@ -63,7 +63,7 @@ class Adapter:
         getters = {"GB": s["address"], "GM": MODES[s["mode"]], "GU": SPEEDS[s["baud"]],
                    "GL": PARITY[s["parity"]], "GQ": "%X" % s["stop"],
                    "GR": s["remote"] or "NOT SET", "&": "1=OFF 2=OFF 3=OFF 4=%s" % ("ON" if self.args.dip4 else "OFF")}
-        if old:
+        if firmware_477:
             getters["G7"] = s["bits7"]
         if line in getters:
             return getters[line]
@@ -74,23 +74,21 @@ class Adapter:
                    "SR": ("remote", value.upper() if len(value) == 12 and all(c in "0123456789abcdefABCDEF" for c in value) else None),
                    "SM": ("mode", value if value in MODES else None),
                    "SA": ("auth", value if value in "01234" and len(value) == 1 else None)}
-        if old:
+        if firmware_477:
             setters["S7"] = ("bits7", value if value in ("0", "1") else None)
         if cmd in setters:
             key, parsed = setters[cmd]
             return "ERR" if parsed is None else self.store(key, parsed)
         return "?"
 
-    def line_speed(self, fd):
-        return LINE_SPEEDS.get(termios.tcgetattr(fd)[4])
-
     def serve(self, master):
         buf = b""
         while True:
             select.select([master], [], [])
             data = os.read(master, 1024)
-            if self.args.cable and self.line_speed(master) != self.uart:
-                self.log("ignored at line speed %s (UART %d): %r" % (self.line_speed(master), self.uart, data))
+            speed = LINE_SPEEDS.get(termios.tcgetattr(master)[4])
+            if self.args.cable and speed != self.uart:
+                self.log("ignored at line speed %s (UART %d): %r" % (speed, self.uart, data))
                 continue
             buf += data
             replies = []
