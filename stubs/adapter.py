@@ -20,6 +20,7 @@ import tty
 
 SPEEDS = {1200: "1200", 2400: "2400", 4800: "4800", 9600: "9600", 19200: "19.2",
           28800: "28.8", 38400: "38.4", 57600: "57.6", 115200: "115K", 230400: "230K"}
+SU_SPEEDS = {str(b)[:2]: b for b in SPEEDS}
 LINE_SPEEDS = {getattr(termios, "B%d" % s): s for s in SPEEDS if hasattr(termios, "B%d" % s)}
 PARITY = {"N": "None", "E": "Even", "O": "Odd "}
 MODES = {"0": "Slav", "3": "Auto", "6": "Pair"}
@@ -67,8 +68,7 @@ class Adapter:
             getters["G7"] = s["bits7"]
         if line in getters:
             return getters[line]
-        speeds = {str(b)[:2]: b for b in SPEEDS}
-        setters = {"SU": ("baud", speeds.get(value)),
+        setters = {"SU": ("baud", SU_SPEEDS.get(value)),
                    "SL": ("parity", value if value in PARITY else None),
                    "SQ": ("stop", int(value) if value.isdigit() and int(value) < 65536 else None),
                    "SR": ("remote", value.upper() if len(value) == 12 and all(c in "0123456789abcdefABCDEF" for c in value) else None),
