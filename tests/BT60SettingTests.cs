@@ -196,6 +196,24 @@ namespace BT60SettingTests
         }
 
         [Fact]
+        public void Exit_Changed_YesAsksOnceRebootsAndCloses()
+        {
+            using (Session s = new Session(""))
+            {
+                s.Connect();
+                SerialPort port = s.Get<SerialPort>("SerialPort");
+                s.Get<ComboBox>("Cmb_Parity").SelectedIndex = 2;
+                s.Answers.Enqueue(DialogResult.Yes);
+                Session.Click(s.Form, "Btn_Exit");
+                Assert.Single(s.Boxes);
+                Assert.Contains("R,1 -> Reboot!", s.Log);
+                Assert.False(port.IsOpen);
+                Assert.True(s.Com.IsDisposed);
+                Assert.True(s.Form.IsDisposed);
+            }
+        }
+
+        [Fact]
         public void Close_Changed_AsksFirstAndNoKeepsFormOpen()
         {
             using (Session s = new Session(""))
