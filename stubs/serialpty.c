@@ -2,6 +2,9 @@
  * Stand-in for what Mono 6.8's serial layer lacks on a pseudo-terminal; loaded with LD_PRELOAD.
  * - SerialPort.Open() sets DTR with TIOCMGET/TIOCMSET, which a pty refuses with ENOTTY: here
  *   TIOCMGET then reports no modem lines and TIOCMSET succeeds.
+ * - A speed outside the standard termios list (28800) is set with TIOCGSERIAL/TIOCSSERIAL, a
+ *   custom divisor, which a pty refuses with ENOTTY as well: here TIOCGSERIAL reports a zeroed
+ *   serial_struct and TIOCSSERIAL succeeds.
  * - SerialPort.Read(buf, off, 0) polls for the whole ReadTimeout and throws, where .NET Framework
  *   returns 0 at once: here a one-fd POLLIN poll on a pty slave returns readable at once.
  * Build: gcc -shared -fPIC -o serialpty.so serialpty.c -ldl
@@ -9,8 +12,10 @@
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <errno.h>
+#include <linux/serial.h>
 #include <poll.h>
 #include <stdarg.h>
+#include <string.h>
 #include <sys/ioctl.h>
 #include <sys/stat.h>
 #include <sys/sysmacros.h>
@@ -33,7 +38,11 @@ int ioctl(int fd, unsigned long request, ...)
             *(int *)arg = 0;
             return 0;
         }
-        if (request == TIOCMSET)
+        if (request == TIOCGSERIAL) {
+            memset(arg, 0, sizeof(struct serial_struct));
+            return 0;
+        }
+        if (request == TIOCMSET || request == TIOCSSERIAL)
             return 0;
     }
     return result;
