@@ -7,8 +7,10 @@ Its stored settings live in LINK.json, as the adapter keeps them in its memory; 
 every change is logged to LINK.log.
 
 Usage: adapter.py LINK --registry DIR [--firmware 4.77|6.15] [--dip4] [--cable] [--baud N]
+                  [--reject CMD]
   --cable  plays a cable link: it answers only while the line speed is its UART's speed.
   --baud   the UART speed it starts with when it has no stored settings yet.
+  --reject answers "?" to the command CMD (GQ, say), as a firmware that lacks it would.
 """
 import argparse
 import json
@@ -54,6 +56,8 @@ class Adapter:
         s = self.settings
         cmd, _, value = line.partition(",")
         firmware_477 = self.args.firmware == "4.77"
+        if cmd == self.args.reject:
+            return "?"
         if line == "V,":
             return "Ver %s stand-in adapter" % self.args.firmware
         if line == "R,1":
@@ -125,6 +129,7 @@ def main():
     parser.add_argument("--dip4", action="store_true")
     parser.add_argument("--cable", action="store_true")
     parser.add_argument("--baud", type=int, choices=sorted(SPEEDS), default=9600)
+    parser.add_argument("--reject", metavar="CMD")
     args = parser.parse_args()
     link = os.path.abspath(args.link)
     args.link = link

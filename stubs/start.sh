@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the program against the stand-in adapter (stubs/adapter.py) on a pseudo-terminal.
-# Usage: stubs/start.sh [--firmware 4.77|6.15] [--dip4] [--cable] [--baud N]
+# Usage: stubs/start.sh [--firmware 4.77|6.15] [--dip4] [--cable] [--baud N] [--reject CMD]
 # The options go to the adapter. Its link, stored settings (ttyBT60.json), log (ttyBT60.log) and
 # registry folder live in $BT60_RUN (default /tmp/bt60); remove that folder to start afresh.
 set -eu
