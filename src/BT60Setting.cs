@@ -308,9 +308,9 @@ namespace BT60Setting
             // 受信終了ハンドル解除
             hEvent.Reset();
             SerialPort.Write(data, 0, DataLength);
-            // Both commands listed here wait with no time limit. fnc_Write returns only when the
+            // The command listed here waits with no time limit. fnc_Write returns only when the
             // handler sets hEvent.
-            if (fSend == Send_GetSetting || fSend == Send_GetStopBits)
+            if (fSend == Send_GetSetting)
             {
                 hEvent.WaitOne();
             }
@@ -389,7 +389,6 @@ namespace BT60Setting
                 fSend = Send_GetParity;				// パリティ取得
                 if (fnc_Write("GL\r\n", 4) == false) return;
                 ComForm.SetProg(ComForm.Prg_Bar, 72);
-                // The reply to this query is awaited with no time limit; see fnc_Write.
                 fSend = Send_GetStopBits;				// ストップビット取得
                 if (fnc_Write("GQ\r\n", 4) == false) return;
                 ComForm.SetProg(ComForm.Prg_Bar, 84);

@@ -1,5 +1,7 @@
 using System.IO;
 using System.IO.Ports;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 using BT60Setting;
@@ -74,6 +76,21 @@ namespace BT60SettingTests
                 Assert.Equal("マスター", s.Get<Label>("Lbl_Mode").Text);
                 Assert.True(s.Get<TextBox>("Txt_BluetoothAdrs_Master").Visible);
                 Assert.Equal("0006660A0B0C", s.Get<TextBox>("Txt_BluetoothAdrs_Master").Text);
+            }
+        }
+
+        [Fact]
+        public void Connect_StopBitsRejected_TimesOutAndShowsForm()
+        {
+            // A wait with no time limit is released after 70 s, so that it fails here.
+            FieldInfo hEvent = typeof(BT60Setting.BT60Setting).GetField("hEvent", BindingFlags.Static | BindingFlags.NonPublic);
+            using (new System.Threading.Timer(_ => ((ManualResetEvent)hEvent.GetValue(null)).Set(), null, 70000, Timeout.Infinite))
+            using (Session s = new Session("--reject GQ"))
+            {
+                s.Connect();
+                Assert.Equal(new[] { "REX-BT60|タイムアウトエラー(8)" }, s.Boxes);
+                Assert.DoesNotContain("GR", s.Log);
+                Assert.True(s.Form.Visible);
             }
         }
 
