@@ -1661,11 +1661,16 @@ namespace BT60Setting
         }
 
         /// <summary>
-        /// Runs for the title bar close as well as after Btn_Exit_Click. Setting e.Cancel keeps the
-        /// form open when the user declines to discard unsaved changes.
+        /// Runs for the title bar close as well as after Btn_Exit_Click. Btn_Exit_Click has already
+        /// done the work below and set ComForm to null, so nothing is asked again then.
+        /// Setting e.Cancel keeps the form open when the user declines to discard unsaved changes.
         /// </summary>
         private void BT60Setting_FormClosing(object sender, FormClosingEventArgs e)
         {
+            if (ComForm == null)
+            {
+                return;
+            }
             if (mBaudRate == Cmb_BaudRate.SelectedIndex
                && mDataBits == (byte)Cmb_DataBits.SelectedIndex
                && mParity == (byte)Cmb_Parity.SelectedIndex

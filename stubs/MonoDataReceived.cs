@@ -1,17 +1,11 @@
-// Stand-ins for two things that Mono lacks, used under Mono only:
-// - Mono's System.dll never raises SerialPort.DataReceived, so the form's receive handler would
-//   never run. A background thread raises the event through SerialPort's own non-public
-//   OnDataReceived whenever the open port has bytes waiting, so that the handler the Designer
-//   attached is what runs.
-// - Once the exit paths have closed ComSetting (the main form) and set ComForm to null, a second
-//   question in FormClosing would take the quit that closing it posted and return at once under
-//   Mono, so the form would stay open and the program never end; Windows re-posts that quit.
-//   FormClosing is not raised again then: the port and ComSetting are already closed.
+// Stand-in for what Mono's System.dll lacks: it never raises SerialPort.DataReceived, so the
+// form's receive handler would never run. Under Mono only, a background thread raises the event
+// through SerialPort's own non-public OnDataReceived whenever the open port has bytes waiting, so
+// that the handler the Designer attached is what runs.
 using System;
 using System.IO.Ports;
 using System.Reflection;
 using System.Threading;
-using System.Windows.Forms;
 
 namespace BT60Setting
 {
@@ -26,15 +20,6 @@ namespace BT60Setting
                 thread.Start();
             }
             base.OnLoad(e);
-        }
-
-        protected override void OnFormClosing(FormClosingEventArgs e)
-        {
-            if (Type.GetType("Mono.Runtime") != null && ComForm == null)
-            {
-                return;
-            }
-            base.OnFormClosing(e);
         }
 
         private void RaiseDataReceived()
