@@ -198,6 +198,11 @@ namespace BT60Setting
                 }
                 catch (System.Exception ex)
                 {
+                    // A try that failed after Open closes the port, so that the next try can open it.
+                    if (SerialPort.IsOpen)
+                    {
+                        SerialPort.Close();
+                    }
                     cnt++;
                     System.Threading.Thread.Sleep(1000);
                     MessageBox.Show(ex.Message,"オープンエラー",MessageBoxButtons.OK,MessageBoxIcon.Error);
