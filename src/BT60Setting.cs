@@ -831,7 +831,7 @@ namespace BT60Setting
                         switch (fSend)
                         {
                             // 未送信
-                            case 0xFF:
+                            case Send_xxxxx:
                                 break;
                             // CMDモード開始
                             case Send_CmdModeStart:
