@@ -35,7 +35,7 @@ namespace BT60Setting
         public const byte Send_GetFirmVersion = 0x11;
         public const byte Send_GetDIPSW = 0x12;
 
-        public const byte Send_xxxxx = 0xFF;
+        public const byte Send_None = 0xFF;
 
         public ComSetting ComForm = null;
 
@@ -218,7 +218,7 @@ namespace BT60Setting
         private void BT60Setting_Load(object sender, EventArgs e)
         {
 
-            fSend = Send_xxxxx;		// 未送信コンテンツ
+            fSend = Send_None;		// 未送信コンテンツ
             fRecv = Recv_NG;			// 受信コンテンツ
             // 477 is assumed until the version reply says otherwise, so the data bits query in
             // GetSetting depends on the version reply coming first.
@@ -338,12 +338,12 @@ namespace BT60Setting
             else
             {
                 string strErr;
-                // All other commands wait up to 50 s. On timeout, fSend is reset to Send_xxxxx so
+                // All other commands wait up to 50 s. On timeout, fSend is reset to Send_None so
                 // a late reply is ignored by the handler.
                 if (hEvent.WaitOne(50000) == false)
                 {
                     strErr = string.Format("タイムアウトエラー({0:D})", fSend);
-                    fSend = Send_xxxxx;
+                    fSend = Send_None;
                     MessageBox.Show(strErr, "REX-BT60", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return false;
                 }
@@ -799,7 +799,7 @@ namespace BT60Setting
                                     if (execute == 11)
                                         break;
                                 }
-                                else if (fSend == Send_xxxxx)
+                                else if (fSend == Send_None)
                                 {
                                     break;
                                 }
@@ -831,7 +831,7 @@ namespace BT60Setting
                         switch (fSend)
                         {
                             // 未送信
-                            case Send_xxxxx:
+                            case Send_None:
                                 break;
                             // CMDモード開始
                             case Send_CmdModeStart:
