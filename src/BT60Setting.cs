@@ -596,9 +596,9 @@ namespace BT60Setting
         private void Btn_Exit_Click(object sender, EventArgs e)
         {
             if (mBaudRate == Cmb_BaudRate.SelectedIndex 
-                && mDataBits == (byte)Cmb_DataBits.SelectedIndex 
-                && mParity == (byte)Cmb_Parity.SelectedIndex 
-                && mStopBits == (byte)Cmb_StopBits.SelectedIndex 
+                && mDataBits == Cmb_DataBits.SelectedIndex 
+                && mParity == Cmb_Parity.SelectedIndex 
+                && mStopBits == Cmb_StopBits.SelectedIndex 
                 && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 if (SerialPort.IsOpen)
@@ -778,7 +778,7 @@ namespace BT60Setting
                             // 255 bytes. recvLen is also a byte, and the buffer holds 256 bytes,
                             // so a reply must stay under 256 bytes in total.
                             readLen = (byte)SerialPort.BytesToRead;
-                            SerialPort.Read(data, recvLen, (int)readLen);
+                            SerialPort.Read(data, recvLen, readLen);
                             // Example: three bursts of 4, 3 and 0 bytes leave recvLen at 7, and
                             // the next Read starts at offset 7 in data.
                             recvLen = (byte)(recvLen + readLen);
@@ -1581,9 +1581,9 @@ namespace BT60Setting
         private void Cmb_BaudRate_SelectedIndexChanged(object sender, EventArgs e)
         {
             if(mBaudRate == Cmb_BaudRate.SelectedIndex
-               && mDataBits == (byte)Cmb_DataBits.SelectedIndex
-               && mParity == (byte)Cmb_Parity.SelectedIndex
-               && mStopBits == (byte)Cmb_StopBits.SelectedIndex
+               && mDataBits == Cmb_DataBits.SelectedIndex
+               && mParity == Cmb_Parity.SelectedIndex
+               && mStopBits == Cmb_StopBits.SelectedIndex
                && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 Btn_Set.Enabled = false;
@@ -1595,14 +1595,14 @@ namespace BT60Setting
         private void Cmb_DataBits_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (mBaudRate == Cmb_BaudRate.SelectedIndex
-                && mDataBits == (byte)Cmb_DataBits.SelectedIndex
-                && mParity == (byte)Cmb_Parity.SelectedIndex
-                && mStopBits == (byte)Cmb_StopBits.SelectedIndex
+                && mDataBits == Cmb_DataBits.SelectedIndex
+                && mParity == Cmb_Parity.SelectedIndex
+                && mStopBits == Cmb_StopBits.SelectedIndex
                 && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 Btn_Set.Enabled = false;
             }
-            if (mDataBits != (byte)Cmb_DataBits.SelectedIndex)
+            if (mDataBits != Cmb_DataBits.SelectedIndex)
                 Btn_Set.Enabled = true;
         }
 
@@ -1610,14 +1610,14 @@ namespace BT60Setting
         {
 
             if (mBaudRate == Cmb_BaudRate.SelectedIndex
-                && mDataBits == (byte)Cmb_DataBits.SelectedIndex
-                && mParity == (byte)Cmb_Parity.SelectedIndex
-                && mStopBits == (byte)Cmb_StopBits.SelectedIndex
+                && mDataBits == Cmb_DataBits.SelectedIndex
+                && mParity == Cmb_Parity.SelectedIndex
+                && mStopBits == Cmb_StopBits.SelectedIndex
                 && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 Btn_Set.Enabled = false;
             }
-            if (mParity != (byte)Cmb_Parity.SelectedIndex)
+            if (mParity != Cmb_Parity.SelectedIndex)
                 Btn_Set.Enabled = true;
         }
 
@@ -1625,14 +1625,14 @@ namespace BT60Setting
         {
 
             if (mBaudRate == Cmb_BaudRate.SelectedIndex
-                && mDataBits == (byte)Cmb_DataBits.SelectedIndex
-                && mParity == (byte)Cmb_Parity.SelectedIndex
-                && mStopBits == (byte)Cmb_StopBits.SelectedIndex
+                && mDataBits == Cmb_DataBits.SelectedIndex
+                && mParity == Cmb_Parity.SelectedIndex
+                && mStopBits == Cmb_StopBits.SelectedIndex
                 && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 Btn_Set.Enabled = false;
             }
-            if (mStopBits != (byte)Cmb_StopBits.SelectedIndex)
+            if (mStopBits != Cmb_StopBits.SelectedIndex)
                 Btn_Set.Enabled = true;
         }
 
@@ -1643,9 +1643,9 @@ namespace BT60Setting
         {
 
             if (mBaudRate == Cmb_BaudRate.SelectedIndex
-                && mDataBits == (byte)Cmb_DataBits.SelectedIndex
-                && mParity == (byte)Cmb_Parity.SelectedIndex
-                && mStopBits == (byte)Cmb_StopBits.SelectedIndex
+                && mDataBits == Cmb_DataBits.SelectedIndex
+                && mParity == Cmb_Parity.SelectedIndex
+                && mStopBits == Cmb_StopBits.SelectedIndex
                 && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 Btn_Set.Enabled = false;
@@ -1677,9 +1677,9 @@ namespace BT60Setting
                 return;
             }
             if (mBaudRate == Cmb_BaudRate.SelectedIndex
-               && mDataBits == (byte)Cmb_DataBits.SelectedIndex
-               && mParity == (byte)Cmb_Parity.SelectedIndex
-               && mStopBits == (byte)Cmb_StopBits.SelectedIndex
+               && mDataBits == Cmb_DataBits.SelectedIndex
+               && mParity == Cmb_Parity.SelectedIndex
+               && mStopBits == Cmb_StopBits.SelectedIndex
                && mBluetoothAdrs_Master == Txt_BluetoothAdrs_Master.Text)
             {
                 if (SerialPort.IsOpen)
