@@ -1080,11 +1080,9 @@ namespace BT60Setting
                                 // The version reply is taken as its first 8 characters. Example:
                                 // "Ver 4.77 ..." sets fVersion to 477, and the data bits combo
                                 // becomes editable.
-                                s = data2.Substring(pos, data2.Length - pos);
-                                index = 8;
-                                s = data2.Substring(pos, index);
+                                s = data2.Substring(pos, 8);
                                 SetLbl(Lbl_FirmVersion, s);
-                                if (s.Substring(0, 8) == "Ver 4.77")
+                                if (s == "Ver 4.77")
                                 {
                                     fVersion = 477;
                                     VisableCmb(Cmb_DataBits, true);
